@@ -73,7 +73,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
 
         [HttpGet("parent/{parentId}")]
         [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
-        public async Task<IActionResult> GetByParentIdAsync([FromQuery] string parentId,
+        public async Task<IActionResult> GetByParentIdAsync(string parentId,
             [FromQuery] int? pageSize, [FromQuery] int? currentPage, [FromQuery] string filter = "{}")
         {
             var result = await ExecuteFunction(async (u, appId) =>

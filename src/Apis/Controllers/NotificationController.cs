@@ -6,9 +6,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using GALREVAN.Framework.ApiUtils.Controllers;
-using GALREVAN.Framework.ApiUtils.Responses;
+using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Common.Exceptions;
+using GALREVAN.NotificationService.Apis.SignalRHubs;
 using GALREVAN.NotificationService.Business;
 using GALREVAN.NotificationService.Business.ModelFactories;
 using GALREVAN.NotificationService.Entities;
@@ -18,17 +19,17 @@ namespace GALREVAN.NotificationService.Apis.Controllers
 {
     [ApiController]
     [ApiVersion("1.0")]
-    [Route("v{api-version:apiVersion}/notifications")]
+    [Route("v{api-version:apiVersion}/notifications", Order = 1)]
     [Route("api/v{api-version:apiVersion}/notifications")]
     public class NotificationController : ApiControllerBase
     {
         private readonly INotificationModelFactory _notificationModelFactory;
         private readonly INotificationService _notificationService;
-        private readonly IUserNotificationBroadcaster _userNotificationBroadcaster;
+        private readonly IUserNotificationBoastcaster _userNotificationBroadcaster;
 
         public NotificationController(INotificationService notificationService,
             INotificationModelFactory notificationModelFactory,
-            IUserNotificationBroadcaster userNotificationBroadcaster,
+            IUserNotificationBoastcaster userNotificationBroadcaster,
             IHttpRequestHelper httpRequestHelper,
             ILogger<NotificationController> logger) : base(httpRequestHelper, logger)
         {
