@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.Framework.ApiUtils.Utils;
+using GALREVAN.Framework.Services.CAP;
 using GALREVAN.NotificationService.Apis.SignalRHubs;
 using GALREVAN.NotificationService.Business;
 using GALREVAN.NotificationService.Business.ModelFactories;
@@ -15,6 +16,11 @@ builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddSingleton<INotificationModelFactory, NotificationModelFactory>();
 builder.Services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
 builder.Services.AddSingleton<IUserNotificationBoastcaster, UserNotificationBoastcaster>();
+builder.Services.AddCap(o =>
+{
+    o.UsePostgreSql(connectionString);
+    o.RegisterExtension(new InProcessBroker());
+});
 builder.Services.AddSignalR();
 builder.Services.AddControllers();
 builder.Services.AddApiVersioning(o => o.ApiVersionReader = new UrlSegmentApiVersionReader()).AddMvc();

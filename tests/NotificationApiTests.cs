@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
+using DotNetCore.CAP;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using GALREVAN.Framework.Services.CAP;
+using GALREVAN.NotificationService.Models;
 using Xunit;
 
 namespace GALREVAN.NotificationService.Tests
@@ -21,6 +27,7 @@ namespace GALREVAN.NotificationService.Tests
 
         public NotificationApiTests(WebApplicationFactory<Program> factory)
         {
+            Assembly.SetEntryAssembly(typeof(Program).Assembly);
             _factory = factory;
             _client = CreateClient(_applicationId);
         }
@@ -151,6 +158,27 @@ namespace GALREVAN.NotificationService.Tests
 
             Assert.Same(signalled.Task, await Task.WhenAny(signalled.Task, Task.Delay(TimeSpan.FromSeconds(10))));
             await connection.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task CapEventsSaveTheNotificationsTheyCarry()
+        {
+            var publisher = _factory.Services.GetRequiredService<ICapPublisher>();
+            var other = Guid.NewGuid();
+            await publisher.PublishAsync("send.notification.to.user.event", new CapBaseMessage<NotificationRequestModel>
+                { ApplicationId = _applicationId, Content = new NotificationRequestModel { OwnerId = _userId.ToString(), Module = "user" } });
+            await publisher.PublishAsync("send.notification.to.list.of.users.event", new CapBaseMessage<NotificationsRequestModel>
+                { ApplicationId = _applicationId, Content = new NotificationsRequestModel { Recievers = new List<Guid> { _userId, other }, Module = "list" } });
+
+            var saved = await SendAsync(HttpMethod.Post, "v1/notifications/filter", new { });
+            for (var i = 0; i < 100 && saved.GetArrayLength() < 3; i++)
+            {
+                await Task.Delay(100);
+                saved = await SendAsync(HttpMethod.Post, "v1/notifications/filter", new { });
+            }
+
+            var ownersAndModules = saved.EnumerateArray().Select(n => $"{n.GetProperty("ownerId").GetString()} {n.GetProperty("module").GetString()}");
+            Assert.Equal(new[] { $"{_userId} list", $"{_userId} user", $"{other} list" }.OrderBy(s => s), ownersAndModules.OrderBy(s => s));
         }
     }
 }
