@@ -224,7 +224,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                     notification.IsRead = model.IsRead.Value;
                 }
 
-                var res = await _notificationService.SaveAsync(appId ?? Guid.Empty, notification);
+                var res = await _notificationService.SaveAsync(applicationId, notification);
 
                 await _userNotificationBoastcaster.BoardcastNotificationChangedToSpecificUser(applicationId,
                     notification.OwnerId);
@@ -261,7 +261,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                         updatedNotifications.Add(notification);
                     }
                 }
-                var res = await _notificationService.SaveAsync(appId ?? Guid.Empty, updatedNotifications);
+                var res = await _notificationService.SaveAsync(applicationId, updatedNotifications);
 
                 var firstNotification = res.FirstOrDefault();
                 if (firstNotification != null)

@@ -127,7 +127,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                     notification.IsRead = model.IsRead.Value;
                 }
 
-                var ret = await _notificationService.SaveAsync(appId ?? Guid.Empty, notification);
+                var ret = await _notificationService.SaveAsync(applicationId, notification);
                 return ret;
             });
             return ret;
@@ -164,7 +164,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                     updatedNotifications.Add(notification);
                 }
 
-                var ret = await _notificationService.SaveAsync(appId ?? Guid.Empty, updatedNotifications);
+                var ret = await _notificationService.SaveAsync(applicationId, updatedNotifications);
                 return ret;
             });
             return ret;
@@ -178,7 +178,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
             var ret = await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var ret = await _notificationService.DeleteManyAsync(appId ?? Guid.Empty, deleteModel);
+                var ret = await _notificationService.DeleteManyAsync(applicationId, deleteModel);
                 return ret;
             });
             return ret;
