@@ -4,6 +4,7 @@ using System.Dynamic;
 using System.Linq;
 using System.Threading.Tasks;
 using DotNetCore.CAP;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -37,7 +38,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpGet]
-        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetByOwnerAsync([FromQuery] List<string> modules,
             [FromQuery] int? pageSize, [FromQuery] int? currentPage, [FromQuery] string filter = "{}")
         {
@@ -57,7 +58,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpGet("unread/count")]
-        [ProducesResponseType(typeof(ResponseObject<long>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<long>), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetUnreadCountByOwnerAsync([FromQuery] List<string> modules)
         {
             var result = await ExecuteFunction(async (u, appId) =>
@@ -72,7 +73,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpGet("parent/{parentId}")]
-        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetByParentIdAsync(string parentId,
             [FromQuery] int? pageSize, [FromQuery] int? currentPage, [FromQuery] string filter = "{}")
         {
@@ -92,7 +93,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpGet("owner/{ownerId}")]
-        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetByOwnerAsync(string ownerId, [FromQuery] int? pageSize,
             [FromQuery] int? currentPage, [FromQuery] string filter = "{}")
         {
@@ -112,7 +113,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpGet("filter")]
-        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> FilterAsync([FromQuery] int? pageSize, [FromQuery] int? currentPage,
             [FromQuery] string filter = "{}")
         {
@@ -131,7 +132,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpPost("filter")]
-        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> PostFilterAsync([FromBody] NotificationQueryModel filter, [FromQuery] int? pageSize, [FromQuery] int? currentPage)
         {
             var result = await ExecuteFunction(async (u, appId) =>
@@ -148,7 +149,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpPost]
-        [ProducesResponseType(typeof(ResponseObject<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> SaveAsync([FromBody] NotificationRequestModel model)
         {
             var result = await ExecuteFunction(async (u, appId) =>
@@ -174,7 +175,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpPost("many-users")]
-        [ProducesResponseType(typeof(ResponseList<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseList<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> SaveAsync([FromBody] NotificationsRequestModel model)
         {
             var result = await ExecuteFunction(async (u, appId) =>
@@ -201,7 +202,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpPatch("{id}")]
-        [ProducesResponseType(typeof(ResponseObject<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> PatchUpdateAsync(string id, [FromBody] NotificationPatchUpdateRequestModel model)
         {
             var result = await ExecuteFunction(async (u, appId) =>
@@ -236,7 +237,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         }
 
         [HttpPatch("many")]
-        [ProducesResponseType(typeof(ResponseList<NotificationEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseList<NotificationEntity>), StatusCodes.Status200OK)]
         public async Task<IActionResult> PatchUpdateManyAsync(string id, [FromBody] List<NotificationPatchUpdateRequestModel> models)
         {
             var result = await ExecuteFunction(async (u, appId) =>
