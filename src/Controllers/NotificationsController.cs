@@ -50,8 +50,8 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                 filterObject.ApplicationId = appId;
                 filterObject.PageSize = pageSize ?? 20;
                 filterObject.CurrentPage = currentPage ?? 1;
-                var notification = await _notificationService.GetByOwnerAsync(applicationId, u.UserId.ToString(), filterObject);
-                return notification;
+                var notifications = await _notificationService.GetByOwnerAsync(applicationId, u.UserId.ToString(), filterObject);
+                return notifications;
             });
 
             return result;
@@ -85,8 +85,8 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                 filterObject.ObjectId = parentId;
                 filterObject.PageSize = pageSize ?? 20;
                 filterObject.CurrentPage = currentPage ?? 1;
-                var notification = await _notificationService.GetAllSync(applicationId, filterObject);
-                return notification;
+                var notifications = await _notificationService.GetAllSync(applicationId, filterObject);
+                return notifications;
             });
 
             return result;
@@ -105,8 +105,8 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                 filterObject.OwnerId = ownerId;
                 filterObject.PageSize = pageSize ?? 20;
                 filterObject.CurrentPage = currentPage ?? 1;
-                var notification = await _notificationService.GetByOwnerAsync(applicationId, ownerId, filterObject);
-                return notification;
+                var notifications = await _notificationService.GetByOwnerAsync(applicationId, ownerId, filterObject);
+                return notifications;
             });
 
             return result;
@@ -124,8 +124,8 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                 filterObject.ApplicationId = appId;
                 filterObject.PageSize = pageSize ?? 20;
                 filterObject.CurrentPage = currentPage ?? 1;
-                var notification = await _notificationService.GetAllSync(applicationId, filterObject);
-                return notification;
+                var notifications = await _notificationService.GetAllSync(applicationId, filterObject);
+                return notifications;
             });
 
             return result;
@@ -141,8 +141,8 @@ namespace GALREVAN.NotificationService.Apis.Controllers
                 filter.ApplicationId = appId;
                 filter.PageSize = pageSize ?? 20;
                 filter.CurrentPage = currentPage ?? 1;                
-                var notification = await _notificationService.GetAllSync(applicationId, filter);
-                return notification;
+                var notifications = await _notificationService.GetAllSync(applicationId, filter);
+                return notifications;
             });
 
             return result;
