@@ -330,8 +330,7 @@ namespace GALREVAN.NotificationService.Apis.Controllers
         private List<NotificationEntity> ConvertToNotifications(NotificationsRequestModel models)
         {
             var notifications = new List<NotificationEntity>();
-            var recievers = models.Recievers;
-            foreach (var reciever in recievers)
+            foreach (var reciever in models.Recievers)
             {
                 var entity = AutoMapperUtils.AutoMap<NotificationsRequestModel, NotificationEntity>(models);
                 entity.OwnerId = reciever.ToString();
